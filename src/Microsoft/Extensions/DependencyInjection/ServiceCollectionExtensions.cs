@@ -2,6 +2,7 @@ using VelraTro.MongoDB.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using MongoDB.Driver;
+using System;
 
 namespace Microsoft.Extensions.DependencyInjection
 {
