@@ -1,3 +1,4 @@
+using VelraTro.DataAccess;
 using VelraTro.MongoDB.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -18,6 +19,7 @@ namespace Microsoft.Extensions.DependencyInjection
             services.TryAddSingleton<IMongoClientWrapper, MongoClientWrapper>();
             services.TryAddScoped<IMongoContext, DefaultMongoContext>();
             services.TryAddScoped<IClientSessionHandleWrapper, ClientSessionHandleWrapper>();
+            services.TryAddScoped<IDataAccessContext, DataAccessContext>();
 
             // One MongoClient is shared by the whole container; it is built lazily on first
             // resolution from the cached URL.
