@@ -10,7 +10,7 @@ namespace VelraTro.MongoDB.Core
     /// <summary>
     /// 会话处理
     /// </summary>
-    public class ClientSessionHandleWrapper : IClientSessionHandleWrapper
+    public class ClientSessionHandleWrapper : IClientSessionHandleWrapper, IDisposable
     {
         /// <summary>
         /// Owns one session with an open transaction per scope; the transaction is committed or
