@@ -105,7 +105,7 @@ namespace MongoStandIn
                         await stream.WriteAsync(output.ToArray());
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is EndOfStreamException || ex is ObjectDisposedException)
+                catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
                 {
                     // The client closed the connection.
                 }
