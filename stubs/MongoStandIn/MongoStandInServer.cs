@@ -15,13 +15,14 @@ using System.Threading.Tasks;
 namespace MongoStandIn
 {
     /// <summary>
-    /// Listens on 127.0.0.1 until disposed; port 0 takes a free port.
+    /// Listens on 127.0.0.1 until disposed, which also drops its connections; port 0 takes a free port.
     /// </summary>
     public class MongoStandInServer : IDisposable
     {
         private const int OpReply = 1, OpQuery = 2004, OpMsg = 2013;
 
         private readonly TcpListener _listener;
+        private readonly List<TcpClient> _clients = new();
         // Applied documents by "database.collection".
         private readonly Dictionary<string, List<BsonDocument>> _collections = new();
         // Writes held apart by transaction ("lsid/txnNumber"), each with its namespace.
@@ -39,7 +40,12 @@ namespace MongoStandIn
 
         public int Port { get; }
 
-        public void Dispose() => _listener.Stop();
+        public void Dispose()
+        {
+            _listener.Stop();
+            lock (_clients)
+                _clients.ForEach(c => c.Close());
+        }
 
         private async Task AcceptAsync()
         {
@@ -54,6 +60,8 @@ namespace MongoStandIn
                 {
                     return; // stopped
                 }
+                lock (_clients)
+                    _clients.Add(client);
                 _ = ServeAsync(client, Interlocked.Increment(ref _connectionId));
             }
         }
