@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using MongoStandIn;
 using System;
 using System.Threading.Tasks;
 using VelraTro.DataAccess;
@@ -102,6 +103,25 @@ namespace VelraTro.Tests
             Assert.Equal(stored, Stored());
             Assert.Null(_context.Session);
             Assert.False(_context.IsTransaction);
+        }
+
+        [Theory]
+        [InlineData("Commit")]
+        [InlineData("CommitAsync")]
+        [InlineData("scope end")]
+        public async Task Commit_ThrowsWhenTheCommitIsLost(string how)
+        {
+            // A server of its own, stopped after the write, so the commit goes down with the connection.
+            using var server = new MongoStandInServer(0);
+            using var provider = Setup.Build(new Factory($"mongodb://127.0.0.1:{server.Port}/test?serverSelectionTimeoutMS=500"));
+            var scope = provider.CreateScope();
+            var wrapper = scope.ServiceProvider.GetRequiredService<IClientSessionHandleWrapper>();
+            wrapper.Client.GetDatabase("test").GetCollection<BsonDocument>("lost").InsertOne(wrapper.Session, new BsonDocument("n", 1));
+            server.Dispose();
+
+            var error = await Record.ExceptionAsync(() => how == "Commit" ? Task.Run(() => wrapper.Commit()) : how == "CommitAsync" ? wrapper.CommitAsync() : Task.Run(scope.Dispose));
+
+            Assert.IsAssignableFrom<MongoException>(error);
         }
     }
 }

@@ -88,7 +88,7 @@ namespace VelraTro.MongoDB.Core
                 {
                     if (_session != null && _session.IsInTransaction)
                     {
-                        // Failures are logged, not thrown; the completed flag stays false so a
+                        // Failures are logged and thrown; the completed flag stays false so a
                         // later commit or rollback may still run.
                         await _session.CommitTransactionAsync(cancellationToken);
                         _isTransactionCompleted = true;
@@ -99,6 +99,7 @@ namespace VelraTro.MongoDB.Core
             {
                 //使用日志组件写入日志
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
         }
 
@@ -122,6 +123,7 @@ namespace VelraTro.MongoDB.Core
             {
                 //使用日志组件写入日志
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
         }
 
@@ -185,19 +187,24 @@ namespace VelraTro.MongoDB.Core
                 {
                     // Commits when no error was recorded or the error is a NotRollBackException;
                     // any other error, or a missing data access context, rolls back.
-                    if (_dataAccessContext != null && (_dataAccessContext.Exception == null || _dataAccessContext.Exception is NotRollBackException))
-                        Commit();
-                    else
-                        RollBack();
-
-                    // The disposed flag is set only when a session exists, and errors from commit
-                    // or rollback are logged, never thrown.
-                    if (_session != null)
+                    try
                     {
-                        _session.Dispose();
-                        _context.IsTransaction = false;
-                        _isDisposed = true;
-                        _context.Session = null;
+                        if (_dataAccessContext != null && (_dataAccessContext.Exception == null || _dataAccessContext.Exception is NotRollBackException))
+                            Commit();
+                        else
+                            RollBack();
+                    }
+                    finally
+                    {
+                        // The disposed flag is set only when a session exists; the session is
+                        // released even when the commit fails, and that failure is then thrown.
+                        if (_session != null)
+                        {
+                            _session.Dispose();
+                            _context.IsTransaction = false;
+                            _isDisposed = true;
+                            _context.Session = null;
+                        }
                     }
                 }
             }
@@ -205,6 +212,7 @@ namespace VelraTro.MongoDB.Core
             {
                 //使用日志组件写入日志
                 _logger.LogError(ex, ex.Message);
+                throw;
             }
         }
 
