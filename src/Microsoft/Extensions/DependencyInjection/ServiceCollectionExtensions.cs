@@ -28,9 +28,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 // MongoUrl
                 var mongoUrl = provider.GetMongoUrl();
                 // 创建 MongoClient
-                var client = new MongoClient(MongoClientSettings.FromUrl(mongoUrl));
-
-                return client;
+                return new MongoClient(MongoClientSettings.FromUrl(mongoUrl));
             });
 
             return services;
